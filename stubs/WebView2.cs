@@ -47,7 +47,8 @@ public class CoreWebView2Environment {
    else if((string)m["method"]=="Target.targetCreated"){var info=(Json)((Json)m["params"])["targetInfo"];if(info.ContainsKey("openerId"))_=Send(null,"Target.closeTarget",new{targetId=info["targetId"]});}}
   catch(Exception ex){Console.Error.WriteLine(ex);}finally{all.SetLength(0);}}}
  internal async Task<CoreWebView2> Open(WinForms.WebView2 control,CoreWebView2ControllerOptions options){Task<Json> context;if(!contexts.TryGetValue(options.ProfileName,out context))contexts[options.ProfileName]=context=Send(null,"Target.createBrowserContext");
-  var target=(string)(await Send(null,"Target.createTarget",new{url="about:blank",browserContextId=(await context)["browserContextId"]}))["targetId"];var session=(string)(await Send(null,"Target.attachToTarget",new{targetId=target,flatten=true}))["sessionId"];
+  var id=(await context)["browserContextId"];await Send(null,"Browser.setDownloadBehavior",new{behavior="allow",browserContextId=id,downloadPath=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),"Downloads")});
+  var target=(string)(await Send(null,"Target.createTarget",new{url="about:blank",browserContextId=id}))["targetId"];var session=(string)(await Send(null,"Target.attachToTarget",new{targetId=target,flatten=true}))["sessionId"];
   var page=pages[session]=new CoreWebView2(this,session,target,control);
   await Task.WhenAll(Send(session,"Page.enable"),Send(session,"Network.enable"),Send(session,"Runtime.enable"),Send(session,"Runtime.addBinding",new{name="hermesWebview"}),Send(session,"Emulation.setFocusEmulationEnabled",new{enabled=true}),
    Send(session,"Page.addScriptToEvaluateOnNewDocument",new{source="(()=>{const w=new EventTarget();w.postMessage=m=>hermesWebview(JSON.stringify(m));(window.chrome=window.chrome||{}).webview=w;})()"}),Send(session,"Page.startScreencast",new{format="jpeg",quality=85}));
