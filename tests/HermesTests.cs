@@ -38,7 +38,7 @@ public class Jobs : IClassFixture<Harness> {
   Assert.Contains("Página cargada · HTTP 200",h.Log(p));
   h.Go(h.Page("/falta"),"No se pudo cargar");
   Assert.StartsWith("No se pudo cargar la página",(string)Get(p,"error"));
-  h.Send("back");h.Until(()=>h.Url(p)==h.Page("/uno")&&(string)Get(p,"error")=="");}
+  h.Send("back");h.Until(()=>h.Url(p)==h.Page("/uno")&&(string)Get(p,"error")==""&&h.Ui(()=>((System.Windows.Forms.Control)Get(p,"web")).Visible));}
 
  [Fact] public void Tabs_NewPrivateCloseAndLinksOpenInTheSameProfile(){
   h.Send("profile","Validate/Empresa");var first=h.Active;
@@ -110,5 +110,6 @@ public class Jobs : IClassFixture<Harness> {
   h.Send("savepw");h.Until(()=>Directory.GetFiles(Path.Combine(vault,"HermesVault"),"*.hv").Length==1);
   var fields="[...document.querySelectorAll('input')].map(i=>i.value).join('|')";
   h.Send("reload");h.Until(()=>h.Script(p,fields)=="\"ana|secreta\"");
+  h.Send("lock");h.Script(p,"document.forms[0].reset()");h.Send("unlock");h.Until(()=>h.Script(p,fields)=="\"ana|secreta\"");
   h.Send("profile","Nodesk/Cliente");Assert.Equal("\"|\"",h.Script(h.Go(h.Page("/acceso",true)),fields));}
 }
