@@ -30,7 +30,7 @@ public class CoreWebView2WebResourceResponseReceivedEventArgs : EventArgs { publ
 public class CoreWebView2Environment {
  internal static readonly System.Web.Script.Serialization.JavaScriptSerializer json = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = int.MaxValue };
  readonly ClientWebSocket socket = new ClientWebSocket(); readonly SemaphoreSlim sending = new SemaphoreSlim(1); int next, port;
- readonly Dictionary<int, TaskCompletionSource<Json>> calls = new Dictionary<int, TaskCompletionSource<Json>>(); readonly Dictionary<string, Task<Json>> contexts = new Dictionary<string, Task<Json>>(); readonly Dictionary<string, CoreWebView2> pages = new Dictionary<string, CoreWebView2>();
+ readonly Dictionary<int, TaskCompletionSource<Json>> calls = new Dictionary<int, TaskCompletionSource<Json>>(); readonly Dictionary<string, Task<object>> contexts = new Dictionary<string, Task<object>>(); readonly Dictionary<string, CoreWebView2> pages = new Dictionary<string, CoreWebView2>();
  public static async Task<CoreWebView2Environment> CreateAsync(string browserFolder, string userDataFolder){var e=new CoreWebView2Environment();Directory.CreateDirectory(userDataFolder);var file=Path.Combine(userDataFolder,"DevToolsActivePort");File.Delete(file);
   var chromium=Process.Start(new ProcessStartInfo("chromium","--headless --no-sandbox --disable-gpu --disable-quic --no-first-run --disable-background-networking --disable-component-update --disable-sync --disable-back-forward-cache --remote-debugging-port=0 \"--user-data-dir="+userDataFolder+"\" "+Environment.GetEnvironmentVariable("WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS")){UseShellExecute=false});
   AppDomain.CurrentDomain.ProcessExit+=(s,a)=>{try{chromium.Kill();}catch{}};
@@ -46,13 +46,13 @@ public class CoreWebView2Environment {
    else if(m.TryGetValue("sessionId",out session)&&pages.TryGetValue((string)session,out page))page.On((string)m["method"],(Json)m["params"]);
    else if((string)m["method"]=="Target.targetCreated"){var info=(Json)((Json)m["params"])["targetInfo"];if(info.ContainsKey("openerId"))_=Send(null,"Target.closeTarget",new{targetId=info["targetId"]});}}
   catch(Exception ex){Console.Error.WriteLine(ex);}finally{all.SetLength(0);}}}
- internal async Task<CoreWebView2> Open(WinForms.WebView2 control,CoreWebView2ControllerOptions options){Task<Json> context;if(!contexts.TryGetValue(options.ProfileName,out context))contexts[options.ProfileName]=context=Send(null,"Target.createBrowserContext");
-  var id=(await context)["browserContextId"];await Send(null,"Browser.setDownloadBehavior",new{behavior="allow",browserContextId=id,downloadPath=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),"Downloads")});
+ internal async Task<CoreWebView2> Open(WinForms.WebView2 control,CoreWebView2ControllerOptions options){Task<object> context;if(!contexts.TryGetValue(options.ProfileName,out context))contexts[options.ProfileName]=context=Context();var id=await context;
   var target=(string)(await Send(null,"Target.createTarget",new{url="about:blank",browserContextId=id}))["targetId"];var session=(string)(await Send(null,"Target.attachToTarget",new{targetId=target,flatten=true}))["sessionId"];
   var page=pages[session]=new CoreWebView2(this,session,target,control);
   await Task.WhenAll(Send(session,"Page.enable"),Send(session,"Network.enable"),Send(session,"Runtime.enable"),Send(session,"Runtime.addBinding",new{name="hermesWebview"}),Send(session,"Emulation.setFocusEmulationEnabled",new{enabled=true}),
    Send(session,"Page.addScriptToEvaluateOnNewDocument",new{source="(()=>{const w=new EventTarget();w.postMessage=m=>hermesWebview(JSON.stringify(m));(window.chrome=window.chrome||{}).webview=w;})()"}),Send(session,"Page.startScreencast",new{format="jpeg",quality=85}));
   page.Resize(control.Width,control.Height);return page;}
+ async Task<object> Context(){var id=(await Send(null,"Target.createBrowserContext"))["browserContextId"];await Send(null,"Browser.setDownloadBehavior",new{behavior="allow",browserContextId=id,downloadPath=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),"Downloads")});return id;}
  internal void DevTools(string target) => Process.Start(new ProcessStartInfo("chromium","--no-sandbox --no-first-run --disable-background-networking --user-data-dir="+Path.Combine(Path.GetTempPath(),"HermesDevTools-"+Guid.NewGuid().ToString("N"))+" http://127.0.0.1:"+port+"/devtools/inspector.html?ws=127.0.0.1:"+port+"/devtools/page/"+target){UseShellExecute=false});
 }
 
