@@ -10,6 +10,7 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Json = System.Collections.Generic.Dictionary<string, object>;
 
@@ -28,7 +29,7 @@ public class CoreWebView2WebResourceResponse { public int StatusCode; }
 public class CoreWebView2WebResourceResponseReceivedEventArgs : EventArgs { public CoreWebView2WebResourceRequest Request; public CoreWebView2WebResourceResponse Response; }
 
 public class CoreWebView2Environment {
- internal static readonly System.Web.Script.Serialization.JavaScriptSerializer json = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+ internal static readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
  readonly ClientWebSocket socket = new ClientWebSocket(); readonly SemaphoreSlim sending = new SemaphoreSlim(1); int next, port;
  readonly Dictionary<int, TaskCompletionSource<Json>> calls = new Dictionary<int, TaskCompletionSource<Json>>(); readonly Dictionary<string, Task<object>> contexts = new Dictionary<string, Task<object>>(); readonly Dictionary<string, CoreWebView2> pages = new Dictionary<string, CoreWebView2>();
  public static async Task<CoreWebView2Environment> CreateAsync(string browserFolder, string userDataFolder){var e=new CoreWebView2Environment();Directory.CreateDirectory(userDataFolder);var file=Path.Combine(userDataFolder,"DevToolsActivePort");File.Delete(file);

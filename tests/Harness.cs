@@ -15,7 +15,7 @@ using System.Windows.Forms;
 
 // Hermes as the program joins itself: made by its own constructor, its Form run on an STA thread with the real shell.html,
 // reached by reflection; and the tests' pages, served on 127.0.0.1 over HTTP and over HTTPS (a certificate made by openssl).
-public class Harness {
+public class Harness : IDisposable {
  const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
  public static readonly string Studio = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../src/hermes/agente/estudio.html"));
  public static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
@@ -29,6 +29,7 @@ public class Harness {
   var made=new ManualResetEventSlim();var ui=new Thread(()=>{Form=Make(Path.Combine(Root,"datos"));Form.Load+=(s,e)=>made.Set();Application.Run(Form);}){IsBackground=true};ui.SetApartmentState(ApartmentState.STA);ui.Start();made.Wait();
   Until(()=>Ui(()=>(bool)Get(Form,"ready")),60);
   Ui(()=>{var timer=new System.Windows.Forms.Timer{Interval=150};timer.Tick+=(s,e)=>Answer();timer.Start();return timer;});}
+ public void Dispose(){Form.Invoke(new Action(Form.Close));Run("pkill","-f "+Root);}
  public static string Folder(){var d=Path.Combine(Path.GetTempPath(),"hermes-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(d);return d;}
  public static Form Make(string dir) => (Form)Activator.CreateInstance(typeof(Microsoft.Web.WebView2.WinForms.WebView2).Assembly.GetType("Hermes"),Any,null,new object[]{dir,Studio},null);
  public static object Get(object o,string name){var f=o.GetType().GetField(name,Any);return f!=null?f.GetValue(o):o.GetType().GetProperty(name,Any).GetValue(o);}
