@@ -71,11 +71,11 @@ public class CoreWebView2 {
  public void OpenDevToolsWindow() => env.DevTools(target);
  internal void Resize(int w,int h){if(w>0&&h>0)_=Send("Emulation.setDeviceMetricsOverride",new{width=w,height=h,deviceScaleFactor=1,mobile=false});}
  async Task History(){var h=await Send("Page.getNavigationHistory");canGoBack=(int)h["currentIndex"]>0;}
- void Changed(string url){Source=url;SourceChanged?.Invoke(this,new CoreWebView2SourceChangedEventArgs());_=History();}
+ void Changed(string url){Source=url;SourceChanged?.Invoke(this,new CoreWebView2SourceChangedEventArgs());}
  async void Completed(CoreWebView2NavigationCompletedEventArgs a){document=null;await History();NavigationCompleted?.Invoke(this,a);}
  internal void On(string method,Json p){object value;
   if(method=="Page.frameNavigated"){var f=(Json)p["frame"];if(!f.ContainsKey("parentId"))Changed((string)(f.TryGetValue("unreachableUrl",out value)?value:f["url"]));}
-  else if(method=="Page.navigatedWithinDocument"&&(string)p["frameId"]==target)Changed((string)p["url"]);
+  else if(method=="Page.navigatedWithinDocument"&&(string)p["frameId"]==target){Changed((string)p["url"]);_=History();}
   else if(method=="Network.requestWillBeSent"){var id=(string)p["requestId"];methods[id]=(string)((Json)p["request"])["method"];if(p.TryGetValue("frameId",out value)&&(string)value==target&&id==(string)p["loaderId"]&&(string)p["type"]=="Document"){document=id;failure=null;status=0;}}
   else if(method=="Network.responseReceived"){var id=(string)p["requestId"];var code=Convert.ToInt32(((Json)p["response"])["status"]);if(id==document)status=code;string verb;methods.TryGetValue(id,out verb);
    WebResourceResponseReceived?.Invoke(this,new CoreWebView2WebResourceResponseReceivedEventArgs{Request=new CoreWebView2WebResourceRequest{Method=verb},Response=new CoreWebView2WebResourceResponse{StatusCode=code}});}

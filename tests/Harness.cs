@@ -38,7 +38,7 @@ public class Harness : IDisposable {
  public T Ui<T>(Func<T> f) => (T)Form.Invoke(f);
  public void Until(Func<bool> ok,int seconds=20){var end=DateTime.Now.AddSeconds(seconds);while(!ok()){if(DateTime.Now>end)throw new TimeoutException();Thread.Sleep(100);}}
  public void Send(string action,string value="") => Ui(()=>Call(Form,"Message",Json.Serialize(new{action,value})));
- public string Rpc(object request) => Ui(()=>(Task<string>)Call(Form,"Rpc",Json.Serialize(request))).Result;
+ public string Rpc(object request,Form hermes=null) => Ui(()=>(Task<string>)Call(hermes??Form,"Rpc",Json.Serialize(request))).Result;
  public string Tool(string name,object arguments=null){var r=Json.Deserialize<Dictionary<string,object>>(Rpc(new{jsonrpc="2.0",id=1,method="tools/call",@params=new{name,arguments=arguments??new{}}}));object error;
   return r.TryGetValue("error",out error)?(string)((Dictionary<string,object>)error)["message"]:(string)((Dictionary<string,object>)((System.Collections.ArrayList)((Dictionary<string,object>)r["result"])["content"])[0])["text"];}
  public object Active => Ui(()=>Get(Form,"active"));

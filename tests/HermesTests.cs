@@ -21,7 +21,7 @@ public class Jobs : IClassFixture<Harness> {
   Assert.Equal(new[]{"Nodesk/Administrador","Nodesk/Cajero","Nodesk/Cliente","Validate/Empresa","Trato/Administrador"},File.ReadAllLines(Path.Combine(dir,"perfiles.txt")));}
 
  [Fact] public void Rpc_AnswersTheProtocolAndItsErrors(){
-  Func<object,string> rpc=m=>((System.Threading.Tasks.Task<string>)Call(hermes,"Rpc",Json.Serialize(m))).Result;
+  Func<object,string> rpc=m=>h.Rpc(m,hermes);
   Assert.Contains("\"serverInfo\":{\"name\":\"hermes\"",rpc(new{jsonrpc="2.0",id=1,method="initialize"}));
   var tools=rpc(new{jsonrpc="2.0",id=2,method="tools/list"});
   foreach(var t in new[]{"video_editar","video_exportar","video_estado","pagina","diagnostico","abrir_ruta"})Assert.Contains("\"name\":\""+t+"\"",tools);
