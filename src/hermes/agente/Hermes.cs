@@ -86,9 +86,9 @@ class Hermes : Form {
   else if(action=="reload"){if(p.url!="")if(p.error!="")await Navigate(p,p.url);else if(p.web!=null)p.web.Reload();}
   else if(action=="single")SelectPage(p);
   else if(action=="compare"&&value.Trim()!="")
-  { var group=p.profile.Split('/')[0]+"/";var ids=profiles.Where(x=>x.StartsWith(group)).Take(3).ToList();
-    if(!ids.Contains(p.profile)&&p.profile.StartsWith(group))ids[ids.Count-1]=p.profile;
-    var ps=ids.Select(x=>x==p.profile?p:pages.FirstOrDefault(t=>t.profile==x)??Create(x,false)).ToArray();
+  { var group=p.profile.Split('/')[0]+"/";var roles=profiles.Where(x=>x.StartsWith(group)).Take(3).ToList();
+    if(!roles.Contains(p.profile)&&p.profile.StartsWith(group))roles[roles.Count-1]=p.profile;
+    var ps=roles.Select(x=>x==p.profile?p:pages.FirstOrDefault(t=>t.profile==x)??Create(x,false)).ToArray();
     if(ps.Length>=2){
     visible.Clear();visible.AddRange(ps);compare=true;Draw();
     await Task.WhenAll(ps.Select(t=>Navigate(t,Target(value))));}
