@@ -45,12 +45,12 @@ class Hermes : Form {
  async Task Navigate(Page p,string url){p.url=url;p.error="";
   try{
   if(p.web==null){WebView2 v=new WebView2{Visible=false};p.web=v;Controls.Add(v);
-   var opt=env.CreateCoreWebView2ControllerOptions();using(var h=SHA256.Create())opt.ProfileName=BitConverter.ToString(h.ComputeHash(System.Text.Encoding.UTF8.GetBytes(p.profile))).Replace("-","").ToLowerInvariant();opt.IsInPrivateModeEnabled=p.temp;
+   var opt=env.CreateCoreWebView2ControllerOptions();using(var h=SHA256.Create())opt.ProfileName=BitConverter.ToString(h.ComputeHash(Encoding.UTF8.GetBytes(p.profile))).Replace("-","").ToLowerInvariant();opt.IsInPrivateModeEnabled=p.temp;
    await v.EnsureCoreWebView2Async(env,opt);
    if(v.IsDisposed)return;
    v.CoreWebView2.Settings.IsPasswordAutosaveEnabled=!p.temp;
     v.CoreWebView2.Profile.PreferredTrackingPreventionLevel=CoreWebView2TrackingPreventionLevel.Balanced;
-    v.CoreWebView2.SourceChanged+=(s,e)=>{p.url=v.CoreWebView2.Source;if(grant==p&&!Granted(p)){grant=null;origin=null;};Draw();};
+    v.CoreWebView2.SourceChanged+=(s,e)=>{p.url=v.CoreWebView2.Source;if(grant==p&&!Granted(p)){grant=null;origin=null;}Draw();};
     v.CoreWebView2.NavigationCompleted+=async(s,e)=>{p.error=e.IsSuccess?"":"No se pudo cargar la página · "+e.WebErrorStatus+". Pulsa ↻ para reintentar.";Record(p,e.IsSuccess?"Página cargada · HTTP "+e.HttpStatusCode:p.error);if(e.IsSuccess){try{await Fill(p);}catch{Record(p,"No se pudo autocompletar");}}
     if(p.probe){p.probe=false;try{var t=await v.CoreWebView2.ExecuteScriptAsync("document.title");Record(p,e.IsSuccess&&e.HttpStatusCode==200&&v.Source.Host=="example.com"&&t.Contains("Example Domain")?"Internet verificado · HTTPS 200 y contenido de example.com confirmado":"Prueba sin confirmar · "+e.WebErrorStatus);}catch{Record(p,"La página no respondió a la verificación");}}
      Draw();};
@@ -70,7 +70,7 @@ class Hermes : Form {
   if(action=="share")ToggleGrant();
   else if(action=="ready"){if(!ready){ready=true;_=ServeMcp();}}
   else if(action=="layout"){LayoutPages(value);return;}
-  else if(action=="add"){if(System.Text.RegularExpressions.Regex.IsMatch(value,@"^[\p{L}\d _-]{1,48}/[\p{L}\d _-]{1,48}$")&&!profiles.Contains(value)){File.AppendAllLines(Path.Combine(root,"perfiles.txt"),new[]{value});profiles.Add(value);SelectPage(Create(value,false));}}
+  else if(action=="add"){if(Regex.IsMatch(value,@"^[\p{L}\d _-]{1,48}/[\p{L}\d _-]{1,48}$")&&!profiles.Contains(value)){File.AppendAllLines(Path.Combine(root,"perfiles.txt"),new[]{value});profiles.Add(value);SelectPage(Create(value,false));}}
   else if(action=="profile"||action=="group"){string role=action=="group"?profiles.FirstOrDefault(x=>x.StartsWith(value+"/")):value;if(role!=null)SelectPage(pages.FirstOrDefault(x=>x.profile==role)??Create(role,false));}
   else if(action=="new")SelectPage(Create(p.profile,p.temp));
   else if(action=="private")SelectPage(Create("Temporal-"+Guid.NewGuid().ToString("N"),true));
